@@ -90,7 +90,7 @@ namespace DynamicArrayNamespace {
     /// </summary>
     /// <param name="dynamicBytes"></param>
     public DynamicArray(byte[] dynamicBytes) {
-      SplitCharArrayOnFields(System.Text.Encoding.Default.GetChars(dynamicBytes));
+      SplitCharArrayOnFields(System.Text.Encoding.Latin1.GetChars(dynamicBytes));
       Initialize();
     }
 
@@ -124,8 +124,9 @@ namespace DynamicArrayNamespace {
     public string ItemID { get; set; }
     public override string ToString() {
       var result = new System.Text.StringBuilder();
+      int n = 0;
       foreach (char[] item in _fields) {
-        if (result.Length > 0) {
+        if (n++ > 0) {
           result.Append(AM);
         }
 
@@ -299,12 +300,12 @@ namespace DynamicArrayNamespace {
       }
 
       char[] data = GetField(fields[0]);
-      var dcountArray = new System.Collections.Generic.List<int>();
+      var dcountArray = new System.Collections.Generic.List<int>() { fields[0] };
       var index = new Index(0, data.Length - 1);
 
       int e, dcount;
       for (e = 1; e < fields.Length; e++) {
-        dcount = DCount(dcountArray.ToArray());
+        dcount = privateDCount(dcountArray.ToArray());
         if (fields[e] <= dcount) {
           // Navigate to the proper location to insert the data.
           index = getSubIndex(index, fields[e], (byte)(startChar - e), data);
@@ -338,7 +339,7 @@ namespace DynamicArrayNamespace {
         dcountArray.Clear();
         dcountArray.AddRange(fields);
         dcountArray.RemoveAt(dcountArray.Count - 1);
-        fields[fields.Length - 1] = DCount(dcountArray.ToArray());
+        fields[fields.Length - 1] = privateDCount(dcountArray.ToArray()) + 1;
         Insert(value, fields);
         return;
       }
@@ -453,7 +454,7 @@ namespace DynamicArrayNamespace {
     }
     private char[] GetField(int index) {
       if (_fields.Count == 0) return new char[0];
-      if (_fields.Count <= index) return new char[0];
+      if (_fields.Count <= index || index < 0) return new char[0];
       char[] result = _fields[index];
       if (result == null) return new char[0];
       return result;
@@ -499,7 +500,7 @@ namespace DynamicArrayNamespace {
       char[] data = GetField(fields[0]);
 
       if (fields.Length == 1) {
-        ReplaceField(fields[0], value.ToCharArray());
+        ReplaceField(fields[0] == -1 ? _fields.Count : fields[0], value.ToCharArray());
         return;
       }
 
@@ -732,7 +733,7 @@ namespace DynamicArrayNamespace {
         case "MR2":
           double doublenumber;
           if (double.TryParse(Instring, System.Globalization.NumberStyles.Number, _engCulture, out doublenumber)) {
-            partToReturn = (doublenumber * 100).ToString(_engCulture);
+            partToReturn = Math.Round(doublenumber * 100).ToString(_engCulture);
           }
           break;
 
