@@ -454,7 +454,7 @@ namespace DynamicArrayNamespace {
     }
     private char[] GetField(int index) {
       if (_fields.Count == 0) return new char[0];
-      if (_fields.Count <= index || index < 0) return new char[0];
+      if (_fields.Count <= index) return new char[0];
       char[] result = _fields[index];
       if (result == null) return new char[0];
       return result;
@@ -497,10 +497,11 @@ namespace DynamicArrayNamespace {
         return;
       }
 
+      if (fields[0] == -1) fields[0] = _fields.Count;
       char[] data = GetField(fields[0]);
 
       if (fields.Length == 1) {
-        ReplaceField(fields[0] == -1 ? _fields.Count : fields[0], value.ToCharArray());
+        ReplaceField(fields[0], value.ToCharArray());
         return;
       }
 
