@@ -576,6 +576,7 @@ namespace DynamicArrayNamespace {
     /// <returns>a string.</returns>
     public static string OconvStr(string Instring, string Conversion_Renamed) {
       string partToReturn = Instring;
+      var callerCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
       try {
         System.Threading.Thread.CurrentThread.CurrentCulture = _engCulture;
         switch (Conversion_Renamed) {
@@ -644,6 +645,9 @@ namespace DynamicArrayNamespace {
       }
       catch {
         return partToReturn;
+      }
+      finally {
+        System.Threading.Thread.CurrentThread.CurrentCulture = callerCulture;
       }
     }
 
@@ -898,11 +902,13 @@ namespace DynamicArrayNamespace {
 
     public bool Insert(string valueToIns) {
       ar.Insert(valueToIns, (int[])fields.Clone());
+      strValue = valueToIns;
       return true;
     }
 
     public bool Replace(string valueToReplace) {
       ar.Replace(valueToReplace, (int[])fields.Clone());
+      strValue = valueToReplace;
       return true;
     }
     #endregion

@@ -121,6 +121,11 @@ namespace DynamicArrayNamespace.Tests {
       Assert.Equal("01/01/68", DynamicArray.OconvStr("1", "D2/"));
       Assert.Equal("19671231", DynamicArray.OconvStr("0", "YYYYMMDD"));
       Assert.Equal("19.99", new DynamicArray(R("A^1999")).Oconv("MR2", 2));
+      var culture = System.Globalization.CultureInfo.CurrentCulture;
+      System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+      Assert.Equal("19.99", DynamicArray.OconvStr("1999", "MR2"));
+      Assert.Equal("de-DE", System.Globalization.CultureInfo.CurrentCulture.Name);
+      System.Globalization.CultureInfo.CurrentCulture = culture;
     }
 
     [Fact]
@@ -149,8 +154,12 @@ namespace DynamicArrayNamespace.Tests {
 
       rec = new DynamicArray(R(Record));
       rec.Value(2, 2).StringValue = "Y";
-      rec.Value(2, -1).Replace("Z");
-      rec.Value(2, 1).Insert("X");
+      var last = rec.Value(2, -1);
+      last.Replace("Z");
+      Assert.Equal("Z", last.ToString());
+      var first = rec.Value(2, 1);
+      first.Insert("X");
+      Assert.Equal("X", first.StringValue);
       rec.Field(1).Del();
       Assert.Equal(R("X]B]Y]D\\E]Z^F"), rec.ToString());
     }
