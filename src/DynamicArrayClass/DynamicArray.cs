@@ -907,8 +907,7 @@ namespace DynamicArrayNamespace {
     }
 
     public bool Replace(string valueToReplace) {
-      ar.Replace(valueToReplace, (int[])fields.Clone());
-      strValue = valueToReplace;
+      StringValue = valueToReplace;
       return true;
     }
     #endregion
