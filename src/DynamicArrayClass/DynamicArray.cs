@@ -572,14 +572,14 @@ namespace DynamicArrayNamespace {
     ///     The Oconv method converts the internal representation of an item to its printable/displayed representation.
     /// </para>
     /// </summary>
-    /// <param name="Conversion_Renamed">Conversion code.</param>
+    /// <param name="Conversion">Conversion code.</param>
     /// <returns>a string.</returns>
-    public static string OconvStr(string Instring, string Conversion_Renamed) {
+    public static string OconvStr(string Instring, string Conversion) {
       string partToReturn = Instring;
       var callerCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
       try {
         System.Threading.Thread.CurrentThread.CurrentCulture = _engCulture;
-        switch (Conversion_Renamed) {
+        switch (Conversion) {
           case "MR2":
             double doublenumber;
             if (double.TryParse(Instring, out doublenumber)) {
@@ -692,10 +692,10 @@ namespace DynamicArrayNamespace {
         return partToReturn;
     }
 
-    public string Oconv(string Conversion_Renamed, params int[] fields) {
+    public string Oconv(string Conversion, params int[] fields) {
       try {
         adjustFields(fields);
-        string result = privateOconv(Conversion_Renamed, fields);
+        string result = privateOconv(Conversion, fields);
         reverseAdjustFields(fields);
         return result;
       }
@@ -713,12 +713,12 @@ namespace DynamicArrayNamespace {
     /// Convert - to return converted or not convert if error occurs
     /// </summary>
     /// <param name="Instring">String to be converted</param>
-    /// <param name="Conversion_Renamed">Conversion code</param>
+    /// <param name="Conversion">Conversion code</param>
     /// <returns></returns>
-    public string Iconv(string Instring, string Conversion_Renamed, params int[] fields) {
+    public string Iconv(string Instring, string Conversion, params int[] fields) {
       try {
         adjustFields(fields);
-        string result = privateIconv(Instring, Conversion_Renamed, fields);
+        string result = privateIconv(Instring, Conversion, fields);
         reverseAdjustFields(fields);
         return result;
       }
