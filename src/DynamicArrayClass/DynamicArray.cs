@@ -22,8 +22,7 @@ namespace DynamicArrayNamespace {
       ascii = new char[256];
 
       for (int i = 0; i < 256; i++) {
-        byte b = Convert.ToByte(i);
-        ascii[i] = Convert.ToChar(b);
+        ascii[i] = Convert.ToChar(i);
       }
 
     }
@@ -670,7 +669,7 @@ namespace DynamicArrayNamespace {
 
     private static string EdiMoney(double dnumber) {
       string partToReturn = dnumber.ToString("#####0.00");
-      if (Math.Abs(dnumber - 0) >= .01) {
+      if (Math.Abs(dnumber) >= .01) {
         partToReturn = partToReturn.TrimEnd('0');
         partToReturn = partToReturn.TrimEnd('.');
 
