@@ -589,23 +589,23 @@ namespace DynamicArrayNamespace {
               return partToReturn;
 
           case "MR2-EDI":
-            double dnumber1;
-            if (double.TryParse(Instring, out dnumber1))
-              return EdiMoney(dnumber1 / 100);
+            double cents;
+            if (double.TryParse(Instring, out cents))
+              return EdiMoney(cents / 100);
             else
               return partToReturn;
 
           case "N-EDI":
-            double dnumber2;
-            if (double.TryParse(Instring, System.Globalization.NumberStyles.Any, _engCulture, out dnumber2))
-              return EdiNumber(dnumber2, true);
+            double requiredNumber;
+            if (double.TryParse(Instring, System.Globalization.NumberStyles.Any, _engCulture, out requiredNumber))
+              return EdiNumber(requiredNumber, true);
             else
               return partToReturn;
 
           case "N-EDI-O":
-            double dnumber3;
-            if (double.TryParse(Instring, System.Globalization.NumberStyles.Any, _engCulture, out dnumber3))
-              return EdiNumber(dnumber3, false);
+            double optionalNumber;
+            if (double.TryParse(Instring, System.Globalization.NumberStyles.Any, _engCulture, out optionalNumber))
+              return EdiNumber(optionalNumber, false);
             else
               return partToReturn;
 
@@ -863,11 +863,11 @@ namespace DynamicArrayNamespace {
       f.CopyTo(fields, 0);
       for (int i = 0; i < fields.Length; i++) {
         if (fields[i] < 0) {
-          int[] fields2 = new int[i];
+          int[] parentFields = new int[i];
           for (int j = 0; j < i; j++) {
-            fields2[j] = fields[j];
+            parentFields[j] = fields[j];
           }
-          fields[i] = ar.Count(fields2) + 1;
+          fields[i] = ar.Count(parentFields) + 1;
         }
       }
       strValue = arr.ExtractString((int[])fields.Clone());
